@@ -12,6 +12,7 @@ public class ComponentTests
 
     [Theory]
     [InlineData("GpuSPH")]
+    [InlineData("GpuPCISPH")]
     public void StepFallsAndStaysInsideTheDomain(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
@@ -38,6 +39,7 @@ public class ComponentTests
 
     [Theory]
     [InlineData("GpuSPH")]
+    [InlineData("GpuPCISPH")]
     public void RestartPutsTheCubeBack(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
@@ -55,6 +57,7 @@ public class ComponentTests
 
     [Theory]
     [InlineData("GpuSPH")]
+    [InlineData("GpuPCISPH")]
     public void HudNamesTheParticleCount(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
@@ -69,6 +72,7 @@ public class ComponentTests
 
     [Theory]
     [InlineData("GpuSPH")]
+    [InlineData("GpuPCISPH")]
     public void DrawsOnePointPerParticle(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
@@ -89,6 +93,7 @@ public class ComponentTests
 
     [Theory]
     [InlineData("GpuSPH")]
+    [InlineData("GpuPCISPH")]
     public void GizmoDrawsTheDomainWithTheMovingWall(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
@@ -105,6 +110,7 @@ public class ComponentTests
 
     [Theory]
     [InlineData("GpuSPH")]
+    [InlineData("GpuPCISPH")]
     public void DisableReleasesTheBuffersOnce(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
@@ -115,6 +121,17 @@ public class ComponentTests
         Program.Send(component, "OnDisable");
 
         Assert.Throws<ObjectDisposedException>(() => Program.Read<Vector3>(positions));
+    }
+
+    [Fact]
+    public void PciConstantFollowsTheDefaults()
+    {
+        GpuPCISPH component = new GpuPCISPH();
+        float delta = component.StartSimulationPCIConstant();
+
+        Assert.True(delta > 0 && float.IsFinite(delta));
+        float expectedBeta = 2 * MathF.Pow(component.deltaTime * component.particleMass / component.restDensity, 2);
+        Assert.Equal(expectedBeta, component.correctionBeta, expectedBeta * 1e-5f);
     }
 
     static Vector3[] Positions(MonoBehaviour component)
