@@ -475,6 +475,7 @@ public class GpuPBF : MonoBehaviour {
     }
 
     void UpdateDomain() {
+        domain[3] = 0.25f + 0.05f * Mathf.Cos(simulationTime * 12.5f);
     }
 
     private Vector3 ComputeDomainCenter() {

@@ -13,6 +13,7 @@ public class ComponentTests
     [Theory]
     [InlineData("GpuSPH")]
     [InlineData("GpuPCISPH")]
+    [InlineData("GpuPBF")]
     public void StepFallsAndStaysInsideTheDomain(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
@@ -40,6 +41,7 @@ public class ComponentTests
     [Theory]
     [InlineData("GpuSPH")]
     [InlineData("GpuPCISPH")]
+    [InlineData("GpuPBF")]
     public void RestartPutsTheCubeBack(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
@@ -58,6 +60,7 @@ public class ComponentTests
     [Theory]
     [InlineData("GpuSPH")]
     [InlineData("GpuPCISPH")]
+    [InlineData("GpuPBF")]
     public void HudNamesTheParticleCount(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
@@ -73,6 +76,7 @@ public class ComponentTests
     [Theory]
     [InlineData("GpuSPH")]
     [InlineData("GpuPCISPH")]
+    [InlineData("GpuPBF")]
     public void DrawsOnePointPerParticle(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
@@ -94,6 +98,7 @@ public class ComponentTests
     [Theory]
     [InlineData("GpuSPH")]
     [InlineData("GpuPCISPH")]
+    [InlineData("GpuPBF")]
     public void GizmoDrawsTheDomainWithTheMovingWall(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
@@ -111,6 +116,7 @@ public class ComponentTests
     [Theory]
     [InlineData("GpuSPH")]
     [InlineData("GpuPCISPH")]
+    [InlineData("GpuPBF")]
     public void DisableReleasesTheBuffersOnce(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
