@@ -129,6 +129,20 @@ public class ComponentTests
         Assert.Throws<ObjectDisposedException>(() => Program.Read<Vector3>(positions));
     }
 
+    [Theory]
+    [InlineData("GpuSPH")]
+    [InlineData("GpuPCISPH")]
+    [InlineData("GpuPBF")]
+    public void BucketCountIsThePowerOfTwoAtOrAboveTheNextPrime(string name)
+    {
+        object component = Activator.CreateInstance(typeof(GpuSPH).Assembly.GetType(name));
+        Func<string, int, int> call = (method, n) => (int) component.GetType()
+            .GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(component, new object[] { n });
+
+        Assert.Equal(new[] { 0, 2, 3, 5, 5, 131101 }, new[] { -1, 2, 3, 4, 5, 131072 }.Select(n => call("NextPrime", n)));
+        Assert.Equal(new[] { 1, 8192, 262144 }, new[] { 1, 8192, 131101 }.Select(n => call("ClosestPowerOfTwo", n)));
+    }
+
     [Fact]
     public void PciConstantFollowsTheDefaults()
     {

@@ -21,7 +21,6 @@ namespace UnityEngine {
             public readonly Dictionary<string, int> offsets = new Dictionary<string, int>();
             public readonly Dictionary<string, ComputeBuffer> bound = new Dictionary<string, ComputeBuffer>();
             public uint globalsBinding;
-            public Buffer globals;
             public byte* globalsData;
             public PipelineLayout layout;
             public Pipeline pipeline;
@@ -191,8 +190,8 @@ namespace UnityEngine {
             Gpu.Check(vk.AllocateDescriptorSets(device, &setInfo, out kernel.set), "vkAllocateDescriptorSets");
 
             if (globalsSize > 0) {
-                kernel.globalsData = Gpu.CreateBuffer(globalsSize, BufferUsageFlags.UniformBufferBit, out kernel.globals, out _);
-                DescriptorBufferInfo info = new DescriptorBufferInfo { Buffer = kernel.globals, Offset = 0, Range = Vk.WholeSize };
+                kernel.globalsData = Gpu.CreateBuffer(globalsSize, BufferUsageFlags.UniformBufferBit, out Buffer globals, out _);
+                DescriptorBufferInfo info = new DescriptorBufferInfo { Buffer = globals, Offset = 0, Range = Vk.WholeSize };
                 WriteDescriptorSet write = new WriteDescriptorSet {
                     SType = StructureType.WriteDescriptorSet, DstSet = kernel.set, DstBinding = kernel.globalsBinding,
                     DescriptorCount = 1, DescriptorType = DescriptorType.UniformBuffer, PBufferInfo = &info

@@ -137,13 +137,11 @@ namespace UnityEngine {
             string extension = systemTypeInstance == typeof(ComputeShader) ? ".compute" : ".shader";
             string file = Path.Combine(AppContext.BaseDirectory, "Resources", path + extension);
             if (!File.Exists(file)) return null;
-            lock (loaded) {
-                if (!loaded.TryGetValue(file, out object asset)) {
-                    asset = systemTypeInstance == typeof(ComputeShader) ? new ComputeShader(file) : new Shader(path);
-                    loaded[file] = asset;
-                }
-                return asset;
+            if (!loaded.TryGetValue(file, out object asset)) {
+                asset = systemTypeInstance == typeof(ComputeShader) ? new ComputeShader(file) : new Shader(path);
+                loaded[file] = asset;
             }
+            return asset;
         }
     }
 
