@@ -30,6 +30,8 @@ public class ComponentTests
         Assert.True(positions.Average(p => p.y) < startMeanY - 0.02f);
         foreach (Vector3 p in positions)
         {
+            // A liquid that bursts leaves the column of the cube, which is centred on the origin.
+            Assert.True(MathF.Abs(p.x) <= 0.25f && MathF.Abs(p.z) <= 0.25f, "burst: " + p);
             for (int k = 0; k < domain.Length; k += 4)
             {
                 Assert.True(domain[k] * p.x + domain[k + 1] * p.y + domain[k + 2] * p.z + domain[k + 3] >= -0.01f, "outside: " + p);
