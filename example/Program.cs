@@ -1,5 +1,5 @@
 // The start: does Unity's part for one component and no more. It creates the component, sets the
-// Inspector fields a scene would set, sends Start, then each frame Update, OnRenderObject and OnGUI,
+// Inspector fields a scene would set, sends OnEnable and Start, then each frame Update, OnRenderObject and OnGUI,
 // then OnDrawGizmos and OnDisable, and prints what the component shows.
 //   dotnet run --project example -- COMPONENT FRAMES NUM_PARTICLES_EXP [RESTART_FRAME]
 using System;
@@ -37,7 +37,7 @@ public static class Program
     }
 
     /// <summary>
-    /// Creates the named component as a scene would hold it, and sends Start.
+    /// Creates the named component as a scene would hold it, and sends OnEnable and Start.
     /// </summary>
     public static MonoBehaviour Start(string name, int numParticlesExp)
     {
@@ -49,6 +49,7 @@ public static class Program
         component.GetType().GetField("matParticleRenderer").SetValue(component, new Material(shader));
         clock.Restart();
         Time.time = 0.0f;
+        Send(component, "OnEnable");
         Send(component, "Start");
         return component;
     }
@@ -69,12 +70,12 @@ public static class Program
     }
 
     /// <summary>
-    /// Unity's messages are private methods, found by name.
+    /// Unity's messages are private methods, found by name; a component without one is not sent it.
     /// </summary>
     public static void Send(MonoBehaviour component, string message)
     {
         MethodInfo method = component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        method.Invoke(component, BindingFlags.DoNotWrapExceptions, null, null, null);
+        method?.Invoke(component, BindingFlags.DoNotWrapExceptions, null, null, null);
     }
 
     public static T[] Read<T>(ComputeBuffer buffer)

@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// Runs one position-based fluid step per Update on the GPU and draws the particles as points.
-/// Update, OnRenderObject and OnDisable all use the buffers that Start creates.
+/// Update, OnRenderObject and OnDisable all use the buffers that OnEnable creates.
 /// </summary>
 public class GpuPBF : MonoBehaviour {
 
@@ -18,7 +18,7 @@ public class GpuPBF : MonoBehaviour {
     public float viscosity = 0.3f;
     public float vorticity = 100.0f;
     /// <summary>
-    /// particleMass and smoothLen are overwritten at Start, so values typed in the Inspector for
+    /// particleMass and smoothLen are overwritten at OnEnable, so values typed in the Inspector for
     /// them never reach the shader.
     /// </summary>
     public float particleMass;
@@ -97,7 +97,7 @@ public class GpuPBF : MonoBehaviour {
     private const int SIZEOF_FLOAT = sizeof(float);
     private const int SIZEOF_FLOAT3 = sizeof(float) * 3;
 
-    private void Start () {
+    private void OnEnable () {
         StartSimulation();
         StartRender();
         // Seeds the frame timer so the first updateTime is measured from start-up.
@@ -228,7 +228,7 @@ public class GpuPBF : MonoBehaviour {
     /// <summary>
     /// Also run by the restart button. Only current position and velocity are rewritten; the other
     /// buffers get recomputed from them by the next Update. Count, mass and smoothLen stay as set
-    /// at Start, so a changed testCubeSize alters spacing only.
+    /// at OnEnable, so a changed testCubeSize alters spacing only.
     /// </summary>
     private void StartSimulationTestCase() {
         
@@ -568,8 +568,8 @@ public class GpuPBF : MonoBehaviour {
     private void OnRenderObject () {
         
         // update render material:
-        BindRenderBuffers();
         UpdateRenderConstants();
+        BindRenderBuffers();
 
         // issue rendering with the material of the camera object:
         Graphics.DrawProceduralIndirect (MeshTopology.Points, bufRenderDrawArgs, 0);

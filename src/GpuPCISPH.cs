@@ -106,7 +106,7 @@ public class GpuPCISPH : MonoBehaviour
     private ComputeBuffer bufRenderDrawArgs;
     public float renderRadius;
 
-    void Start()
+    void OnEnable()
     {
         StartSimulation();
         StartRender();
@@ -297,7 +297,7 @@ public class GpuPCISPH : MonoBehaviour
 
     void DisposeSimulation()
     {
-        // Null checks let this run even if Start never allocated. Clearing the fields afterwards
+        // Null checks let this run even if OnEnable never allocated. Clearing the fields afterwards
         // keeps a second call harmless.
         if (bufParticlesPosition != null) bufParticlesPosition.Dispose();
         if (bufParticlesVelocity != null) bufParticlesVelocity.Dispose();
@@ -544,8 +544,8 @@ public class GpuPCISPH : MonoBehaviour
 
     void OnRenderObject()
     {
-        BindRenderBuffers();
         UpdateRenderConstants();
+        BindRenderBuffers();
         Graphics.DrawProceduralIndirect(MeshTopology.Points, bufRenderDrawArgs, 0);
     }
     

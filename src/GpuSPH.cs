@@ -139,7 +139,7 @@ public class GpuSPH : MonoBehaviour
 
     #region Unity functions
 
-    void Start () {
+    void OnEnable () {
 
         // The order matters: constants set numParticles and numBuckets, which size the buffers,
         // and the test case needs both the buffers and the kernels.
@@ -513,8 +513,8 @@ public class GpuSPH : MonoBehaviour
     }
     
     void OnRenderObject () {
-        BindRenderBuffers();
         UpdateRenderConstants();
+        BindRenderBuffers();
         Graphics.DrawProceduralIndirect(MeshTopology.Points, bufRenderDrawArgs, 0);
     }
 

@@ -119,7 +119,7 @@ public class ComponentTests
     [InlineData("GpuSPH")]
     [InlineData("GpuPCISPH")]
     [InlineData("GpuPBF")]
-    public void DisableReleasesTheBuffersOnce(string name)
+    public void DisableReleasesTheBuffersOnceAndEnableMakesThemAgain(string name)
     {
         MonoBehaviour component = Program.Start(name, NUM_PARTICLES_EXP);
         Program.Frames(component, 1);
@@ -127,8 +127,14 @@ public class ComponentTests
 
         Program.Send(component, "OnDisable");
         Program.Send(component, "OnDisable");
-
         Assert.Throws<ObjectDisposedException>(() => Program.Read<Vector3>(positions));
+
+        Program.Send(component, "OnEnable");
+        Program.Frames(component, 1);
+        Vector3[] enabled = Positions(component);
+        Program.Send(component, "OnDisable");
+        Assert.Equal(4096, enabled.Length);
+        Assert.All(enabled, p => Assert.True(MathF.Abs(p.y) <= 0.06f, "not restarted: " + p));
     }
 
     [Theory]
