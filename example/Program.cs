@@ -1,6 +1,6 @@
 // The start: does Unity's part for one component and no more. It creates the component, sets the
-// Inspector fields a scene would set, sends OnEnable and Start, then each frame Update, OnRenderObject and OnGUI,
-// then OnDrawGizmos and OnDisable, and prints what the component shows.
+// Inspector fields a scene would set, sends OnEnable, then each frame Update, OnRenderObject and
+// OnGUI, then OnDrawGizmos and OnDisable, and prints what the component shows.
 //   dotnet run --project example -- COMPONENT FRAMES NUM_PARTICLES_EXP [RESTART_FRAME]
 using System;
 using System.Diagnostics;
@@ -37,7 +37,7 @@ public static class Program
     }
 
     /// <summary>
-    /// Creates the named component as a scene would hold it, and sends OnEnable and Start.
+    /// Creates the named component as a scene would hold it, and sends OnEnable.
     /// </summary>
     public static MonoBehaviour Start(string name, int numParticlesExp)
     {
@@ -50,7 +50,6 @@ public static class Program
         clock.Restart();
         Time.time = 0.0f;
         Send(component, "OnEnable");
-        Send(component, "Start");
         return component;
     }
 
@@ -70,12 +69,12 @@ public static class Program
     }
 
     /// <summary>
-    /// Unity's messages are private methods, found by name; a component without one is not sent it.
+    /// Unity's messages are private methods, found by name.
     /// </summary>
     public static void Send(MonoBehaviour component, string message)
     {
         MethodInfo method = component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        method?.Invoke(component, BindingFlags.DoNotWrapExceptions, null, null, null);
+        method.Invoke(component, BindingFlags.DoNotWrapExceptions, null, null, null);
     }
 
     public static T[] Read<T>(ComputeBuffer buffer)
