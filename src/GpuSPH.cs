@@ -1,14 +1,5 @@
 using UnityEngine;
-using System.Runtime.CompilerServices;
-using System.Security.Permissions;
-using System;
-using System.Reflection.Emit;
 
-using RenderTextureFormat = UnityEngine.RenderTextureFormat;
-using RenderTextureReadWrite = UnityEngine.RenderTextureReadWrite;
-using FilterMode = UnityEngine.FilterMode;
-using TextureWrapMode = UnityEngine.TextureWrapMode;
-    
 /// <summary>
 /// Two fixed slots, Ping and Pong. This and Other alternate between them each time Swap is called.
 /// </summary>

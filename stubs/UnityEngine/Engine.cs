@@ -146,10 +146,4 @@ namespace UnityEngine {
     }
 
     public enum ComputeBufferType { Default = 0, DrawIndirect = 256, IndirectArguments = 256 }
-
-    // Named by the aliases at the top of GpuSPH.cs.
-    public enum RenderTextureFormat { }
-    public enum RenderTextureReadWrite { }
-    public enum FilterMode { }
-    public enum TextureWrapMode { }
 }
