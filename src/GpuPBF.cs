@@ -144,7 +144,7 @@ public class GpuPBF : MonoBehaviour {
         numParticles = 1 << numParticlesExp;
         // 2 × 65536 = 131072 is not prime, so the prime found lies above it, and rounding up to a
         // power of two gives 262144 buckets.
-        numBuckets = ClosestPowerOfTwo(NextPrime(numParticles * 2));
+        numBuckets = NextPowerOfTwo(NextPrime(numParticles * 2));
 
         // calculate constants:
         float testCubeVolume = Mathf.Pow(testCubeSize, 3.0f);
@@ -579,9 +579,9 @@ public class GpuPBF : MonoBehaviour {
     // Utility:
     //
 
-    private int ClosestPowerOfTwo (int n) {
+    private int NextPowerOfTwo (int n) {
 
-        // find power of two closest to n:
+        // find the next power of two:
         int k = 1;
         while (k < n) k <<= 1;
         // Smallest power of two not below n, e.g. 131101 gives 262144; n ≤ 1 gives 1.

@@ -152,7 +152,7 @@ public class GpuPCISPH : MonoBehaviour
         // Smallest power of two not below the first prime at or above 2N. For N = 65536 the prime
         // lies between 131072 and 262144, so numBuckets = 262144 and the clear dispatch uses 512
         // groups.
-        numBuckets = ClosestPowerOfTwo(NextPrime(numParticles * 2));
+        numBuckets = NextPowerOfTwo(NextPrime(numParticles * 2));
         float V = Mathf.Pow(kernelCubeSize, 3);
         // The cube of side kernelCubeSize holds the rest-density mass split evenly. For 0.1, 65536
         // and 998.87 this gives 0.001 * 998.87 / 65536 ≈ 1.52e-5 per particle.
@@ -194,13 +194,13 @@ public class GpuPCISPH : MonoBehaviour
                     Vector3 gradW;
                     // Neighbours sit on a 3×3×3 lattice of spacing 0.4h. The farthest corner is
                     // √3·0.4h ≈ 0.69h, so all 26 non-centre points fall inside the kernel.
-                    Vector3 vectorZero = new Vector3(x, y, z) * 0.4f * smoothLen;
-                    float norm = vectorZero.magnitude;
+                    Vector3 offset = new Vector3(x, y, z) * 0.4f * smoothLen;
+                    float norm = offset.magnitude;
                     // The lower bound drops the centre sample, where the direction vector would
                     // divide by zero.
                     if (norm >= 1e-5f && norm <= smoothLen)
                     {
-                        gradW = -45f / (Mathf.PI * Mathf.Pow(smoothLen, 6f)) * Mathf.Pow(smoothLen - norm, 2f) * (vectorZero / norm);
+                        gradW = -45f / (Mathf.PI * Mathf.Pow(smoothLen, 6f)) * Mathf.Pow(smoothLen - norm, 2f) * (offset / norm);
                     }
                     else
                     {
@@ -552,7 +552,7 @@ public class GpuPCISPH : MonoBehaviour
     /// <summary>
     /// Returns the smallest power of two not below n, or 1 when n ≤ 1.
     /// </summary>
-    int ClosestPowerOfTwo(int n)
+    int NextPowerOfTwo(int n)
     {
         int p = 1;
         while (p < n)

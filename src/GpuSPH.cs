@@ -184,7 +184,7 @@ public class GpuSPH : MonoBehaviour
         // numParticles. For 65536 particles, 131072 is not prime, so the result is 262144. The
         // result is always a power of two of at least 2 * numParticles, so it divides evenly by
         // SIMULATION_BLOCK_SIZE whenever numParticles does.
-        numBuckets = ClosestPowerOfTwo(NextPrime(numParticles * 2));
+        numBuckets = NextPowerOfTwo(NextPrime(numParticles * 2));
         
         float cubeSize3 = Mathf.Pow(kernelCubeSize, 3);
 
@@ -514,10 +514,9 @@ public class GpuSPH : MonoBehaviour
     #region Math
 
     /// <summary>
-    /// Despite the name, this returns the smallest power of two at or above n. Any n of 1 or less
-    /// gives 1.
+    /// Returns the smallest power of two at or above n. Any n of 1 or less gives 1.
     /// </summary>
-    int ClosestPowerOfTwo (int n) {
+    int NextPowerOfTwo (int n) {
         int result = 1;
         while (result < n) {
             result <<= 1;

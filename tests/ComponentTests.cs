@@ -148,7 +148,7 @@ public class ComponentTests
             .GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(component, new object[] { n });
 
         Assert.Equal(new[] { 0, 2, 3, 5, 5, 131101 }, new[] { -1, 2, 3, 4, 5, 131072 }.Select(n => call("NextPrime", n)));
-        Assert.Equal(new[] { 1, 8192, 262144 }, new[] { 1, 8192, 131101 }.Select(n => call("ClosestPowerOfTwo", n)));
+        Assert.Equal(new[] { 1, 8192, 262144 }, new[] { 1, 8192, 131101 }.Select(n => call("NextPowerOfTwo", n)));
     }
 
     [Fact]
