@@ -171,39 +171,39 @@ public class GpuPBF : MonoBehaviour {
         bufParticlesPosition = new PingPong<ComputeBuffer> ();
         // A 12-byte stride matches Vector3, so SetData with Vector3 arrays fills one element per
         // particle.
-        bufParticlesPosition.Ping = new ComputeBuffer (numParticles, sizeof(float) * 3);
-        bufParticlesPosition.Pong = new ComputeBuffer (numParticles, sizeof(float) * 3);
+        bufParticlesPosition.Ping = new ComputeBuffer (numParticles, SIZEOF_FLOAT3);
+        bufParticlesPosition.Pong = new ComputeBuffer (numParticles, SIZEOF_FLOAT3);
 
         // particle attributes [POSITION x3] (VEC3)
         bufParticlesPositionStar = new PingPong<ComputeBuffer> ();
-        bufParticlesPositionStar.Ping = new ComputeBuffer (numParticles, sizeof(float) * 3);
-        bufParticlesPositionStar.Pong = new ComputeBuffer (numParticles, sizeof(float) * 3);
+        bufParticlesPositionStar.Ping = new ComputeBuffer (numParticles, SIZEOF_FLOAT3);
+        bufParticlesPositionStar.Pong = new ComputeBuffer (numParticles, SIZEOF_FLOAT3);
 
         // particle attributes [VELOCITY x3] (VEC3)
         bufParticlesVelocity = new PingPong<ComputeBuffer> ();
-        bufParticlesVelocity.Ping = new ComputeBuffer (numParticles, sizeof(float) * 3);
-        bufParticlesVelocity.Pong = new ComputeBuffer (numParticles, sizeof(float) * 3);
+        bufParticlesVelocity.Ping = new ComputeBuffer (numParticles, SIZEOF_FLOAT3);
+        bufParticlesVelocity.Pong = new ComputeBuffer (numParticles, SIZEOF_FLOAT3);
 
         // particle attributes [DENSITY] (REAL)
-        bufParticlesDensity = new ComputeBuffer(numParticles, sizeof(float));
+        bufParticlesDensity = new ComputeBuffer(numParticles, SIZEOF_FLOAT);
 
         // particle attributes [LAMBDA] (REAL)
-        bufParticlesLambda = new ComputeBuffer(numParticles, sizeof(float));
+        bufParticlesLambda = new ComputeBuffer(numParticles, SIZEOF_FLOAT);
 
         // particle attributes [DELTA] (VEC3)
-        bufParticlesDelta = new ComputeBuffer(numParticles, sizeof(float) * 3);
+        bufParticlesDelta = new ComputeBuffer(numParticles, SIZEOF_FLOAT3);
         
         // particle attributes [VORTICITY] (VEC3)
-        bufParticlesVorticity = new ComputeBuffer(numParticles, sizeof(float) * 3);
+        bufParticlesVorticity = new ComputeBuffer(numParticles, SIZEOF_FLOAT3);
 
         // destination grid buckets (1 per particle) (UINT2)
-        bufGridBuckets = new ComputeBuffer(numParticles, sizeof(uint) * 2);
+        bufGridBuckets = new ComputeBuffer(numParticles, SIZEOF_UINT2);
 
         // sorted grid buckets (1 per particle) (UINT2)
-        bufGridSortedBuckets = new ComputeBuffer(numParticles, sizeof(uint) * 2);
+        bufGridSortedBuckets = new ComputeBuffer(numParticles, SIZEOF_UINT2);
 
         // grid offsets (1 per grid) (UINT2)
-        bufGridOffsets = new ComputeBuffer(numBuckets, sizeof(uint) * 2);
+        bufGridOffsets = new ComputeBuffer(numBuckets, SIZEOF_UINT2);
     }
 
     private void StartSimulationShaders () {
@@ -514,7 +514,7 @@ public class GpuPBF : MonoBehaviour {
     private void StartRenderBuffers () {
 
         // create indirect draw args:
-        bufRenderDrawArgs = new ComputeBuffer (1, sizeof(int) * 4, ComputeBufferType.IndirectArguments);
+        bufRenderDrawArgs = new ComputeBuffer (1, SIZEOF_UINT * 4, ComputeBufferType.IndirectArguments);
         // Four ints fill the 16-byte stride: one point per particle, one instance.
         bufRenderDrawArgs.SetData (
             new []{

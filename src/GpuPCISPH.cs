@@ -506,7 +506,7 @@ public class GpuPCISPH : MonoBehaviour
 
     void StartRenderBuffers()
     {
-        bufRenderDrawArgs = new ComputeBuffer(1, 4 * 4, ComputeBufferType.IndirectArguments);
+        bufRenderDrawArgs = new ComputeBuffer(1, 4 * SIZEOF_UINT, ComputeBufferType.IndirectArguments);
         // Indirect draw arguments: vertex count = particles, one instance, zero start vertex and
         // start instance. One point is drawn per particle.
         bufRenderDrawArgs.SetData(new[] { numParticles, 1, 0, 0 });
